@@ -24,5 +24,5 @@ public interface IPcSource
     Task<IReadOnlyList<DeviceRow>> ScanDevicesAsync();
 
     /// <summary>Asks another PC on the network for a summary of what it is using.</summary>
-    Task<(RemoteSummary? Current, string? Error)> FetchRemoteAsync(RemotePc pc);
+    Task<(RemoteSummary? Summary, string? Error)> FetchRemoteAsync(RemotePc pc);
 }

@@ -36,6 +36,6 @@ public sealed class LivePc : IPcSource
     /// <summary>
     /// A token that can't be unprotected is sent as an empty string instead of null.
     /// </summary>
-    public Task<(RemoteSummary? Summary, string Reason)> FetchRemoteAsync(RemotePc pc) =>
+    public Task<(RemoteSummary? Summary, string? Error)> FetchRemoteAsync(RemotePc pc) =>
         RemoteClient.FetchAsync(pc.Address, pc.Port, SluiceSettings.Unprotect(pc.TokenProtected) ?? "");
 }

@@ -3,6 +3,7 @@
  * rules, then the remote port.
  */
 using Sluice.Core.Firewall;
+using Sluice.Core.Os;
 using Sluice.Core.Limits;
 
 namespace Sluice.Core;

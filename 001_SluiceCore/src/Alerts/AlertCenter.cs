@@ -97,16 +97,16 @@ public sealed class AlertCenter(SluiceDatabase db, TrafficLog log, Func<AlertSet
     /// Records one alert. Returns whether anything was written, which is false when that type is off, the same alert fired inside the de-dupe window, or the database write failed.
     /// </summary>
     public bool Raise(AlertType type, string title, string detail, string? appKey = null,
-        string? repeatKey = null, TimeSpan? cooldown = null)
+        string? evidence = null, TimeSpan? cooldown = null)
     {
         if (!settings().IsOn(type)) return false;
         var now = DateTime.UtcNow;
 
         lock (_gate)
         {
-            // Without a repeat key, the title identifies repeats, so two alerts with the same type
+            // Without evidence, the title identifies repeats, so two alerts with the same type
             // and title share one cooldown.
-            var key = $"{type}|{repeatKey ?? title}";
+            var key = $"{type}|{evidence ?? title}";
             // With no cooldown, every raise is written. The time is still recorded, and it is
             // recorded before the database write, so a failed write still starts the window.
             if (cooldown is { } window && _lastRaised.TryGetValue(key, out var when) && now - when < window) return false;

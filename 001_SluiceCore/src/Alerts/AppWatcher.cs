@@ -130,7 +130,7 @@ public sealed class AppWatcher : IDisposable
                 AlertType.NewApp,
                 $"{app.DisplayName} used the network for the first time",
                 app.ExePath ?? "Windows (System)",
-                key: app.Key,
+                appKey: app.Key,
                 evidence: app.Key);
         }
 
@@ -181,7 +181,7 @@ public sealed class AppWatcher : IDisposable
                 AlertType.AppChanged,
                 $"{app.DisplayName} changed",
                 $"{app.ExePath} is a different file than last time (an update, or a replacement). {detail}",
-                key: app.Key,
+                appKey: app.Key,
                 evidence: sha256);
         }
 

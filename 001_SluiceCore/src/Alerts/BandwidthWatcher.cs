@@ -67,7 +67,7 @@ public sealed class BandwidthWatcher
                 AlertType.Bandwidth,
                 $"{rate.App.DisplayName} is using a lot of bandwidth",
                 $"{RateFormat.Format(rate.DownBytesPerSecond)} down and {RateFormat.Format(rate.UpBytesPerSecond)} up for over 10 seconds.",
-                key: rate.App.Key,
+                appKey: rate.App.Key,
                 evidence: rate.App.Key,
                 cooldown: Cooldown);
         }

@@ -2,7 +2,6 @@
  * Fakes machine details and network probes for demo mode. It returns fixed names and addresses and
  * adds short delays so scans and remote fetches feel real.
  */
-using Sluice.Core.Diagnostics;
 using Sluice.Core.Remote;
 using Sluice.Core.Settings;
 using Sluice.Core.Storage;
@@ -36,7 +35,7 @@ public sealed class DemoPc : IPcSource
             .ToList();
     }
 
-    public async Task<(RemoteSummary? Summary, string? Message)> FetchRemoteAsync(RemotePc pc)
+    public async Task<(RemoteSummary? Summary, string? Error)> FetchRemoteAsync(RemotePc pc)
     {
         await Task.Delay(150);
         // Only one address answers, and every other remote PC reports as offline.

@@ -82,6 +82,16 @@ public sealed class WindowsFirewallStore : IFirewallStore
         ((dynamic)Policy()).Rules.Add(fwRule);
     }
 
+    /// <summary>
+    /// Removes every rule with this name; the COM Remove takes one rule a call.
+    /// </summary>
+    public void Remove(string name)
+    {
+        object rules = ((dynamic)Policy()).Rules;
+        while (Exists(rules, name))
+            ((dynamic)rules).Remove(name);
+    }
+
     private static bool Exists(object rules, string name)
     {
         try

@@ -1009,7 +1009,7 @@ namespace Sluice.Core.Licensing
         // a caller can switch on, next to Allowed and a human Message.
         public sealed record LicenseDecision(
             bool Allowed,
-            DecisionSource Source,
+            LicenseDecision.DecisionSource Source,
             string Status,
             string Message,
             DateTime? ExpiresUtc,

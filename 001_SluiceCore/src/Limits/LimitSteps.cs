@@ -13,6 +13,8 @@ public static class LimitSteps
     /// <summary>0 = Blocked, 1..9 = Limited, 10 = Unlimited.</summary>
     public const int Blocked = 0;
     public const int Unlimited = 10;
+    public const int OpenStep = Unlimited;
+    public const int Count = Unlimited + 1;
 
     /// <summary>
     /// Out-of-range steps pin to the nearest end: -3 becomes Blocked and 12 becomes Unlimited.

@@ -5,6 +5,7 @@
  * disposing them to the caller. Create builds one new instance from the class and writes it once.
  */
 using System.Management;
+using Sluice.Core.Limits;
 
 namespace Sluice.Core.Os;
 

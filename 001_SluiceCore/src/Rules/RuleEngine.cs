@@ -157,6 +157,11 @@ public static partial class RuleEngine
         return $"{when} · {who()} → {speed}";
     }
 
+    /// <summary>The picked days as short names, Monday first, or "Every day" when all seven are picked.</summary>
+    public static string DaysText(IReadOnlyCollection<DayOfWeek> days) => days.Distinct().Count() == 7
+        ? "Every day"
+        : string.Join(" ", days.Distinct().OrderBy(d => ((int)d + 6) % 7).Select(d => d.ToString()[..3]));
+
     /// <summary>24-hour clock text for a minute of the day.</summary>
     public static string Clock(int minute) => $"{(minute / 60) % 24:00}:{minute % 60:00}";
 

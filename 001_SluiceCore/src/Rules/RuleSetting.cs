@@ -9,7 +9,7 @@ public sealed class RuleSetting
     public Guid Id { get; set; }
     public string Name { get; set; } = "Speed control";
     public bool Enabled { get; set; }
-    public RuleKind Kind { get; set; } = RuleKind.LimitApp;
+    public RuleKind Kind { get; set; } = RuleKind.Schedule;
     public bool AllApps { get; set; } = false;
     public List<AppRef> Apps { get; set; } = new();
     public int Step { get; set; }
@@ -18,7 +18,7 @@ public sealed class RuleSetting
     public int EndMinute { get; set; }
     public List<AppRef> TriggerApps { get; set; } = new();
     public double CapGigabytes { get; set; } = 1;
-    public CapPeriod Period { get; set; } = CapPeriod.Daily;
+    public CapPeriod Period { get; set; } = CapPeriod.Day;
 
     /// <summary>
     /// Uses binary gigabytes: the default of 1 gives 1 × 1024³ = 1,073,741,824 bytes, and the cast

@@ -89,7 +89,7 @@ public sealed class PrivacyWatcher : IDisposable
         if (before is not null)
             foreach (var app in usingNow.Where(a => !before.Contains(a)))
                 _alerts.Raise(type, $"{app} started using the {word}", $"Windows reports {app} is using the {word} now.",
-                    uniqueKey: app, cooldown: TimeSpan.FromMinutes(10));
+                    evidence: app, cooldown: TimeSpan.FromMinutes(10));
         return usingNow;
     }
 
@@ -175,7 +175,7 @@ public sealed class PrivacyWatcher : IDisposable
                 _alerts.Raise(AlertType.EvilTwin, $"\"{ssid}\" is using weaker security than before",
                     $"You're connected with {Wlan.AuthName(auth)}; this network normally uses {string.Join(" / ", knownSecurity.Select(Wlan.AuthName))}. " +
                     $"Someone may be imitating it. Disconnect if you're not expecting this.",
-                    uniqueKey: ssid + mac, cooldown: TimeSpan.FromHours(6));
+                    evidence: ssid + mac, cooldown: TimeSpan.FromHours(6));
                 // Returning here keeps one connection from also producing the new-maker alert. A
                 // rise in security falls through to that check.
                 return;
@@ -184,17 +184,17 @@ public sealed class PrivacyWatcher : IDisposable
 
         // Only an address never recorded for this network name is considered, and addresses that
         // ArpTable.IsRandomised flags are skipped.
-        if (before.All(k => k.Mac != mac) && !Sluice.Core.Network.ArpTable.IsRandomised(mac))
+        if (before.All(k => k.Bssid != mac) && !Sluice.Core.Network.ArpTable.IsRandomised(mac))
         {
             // The maker is the first three bytes of the mac address.
             var prefix = mac[..8];
             // The alert fires only if no earlier record shares the first eight characters of the
             // formatted address. A new address that shares them passes quietly.
-            if (before.All(k => k.Mac[..8] != prefix))
+            if (before.All(k => k.Bssid[..8] != prefix))
                 _alerts.Raise(AlertType.EvilTwin, $"New access point for \"{ssid}\"",
                     $"Connected to {mac}, from a different maker than the access points seen before for this network. " +
                     $"Normal if you've added or replaced a router or mesh point.",
-                    uniqueKey: ssid + mac, cooldown: TimeSpan.FromDays(1));
+                    evidence: ssid + mac, cooldown: TimeSpan.FromDays(1));
         }
     }
 

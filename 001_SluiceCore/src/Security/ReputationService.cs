@@ -65,7 +65,7 @@ public sealed class ReputationService : IDisposable
         var known = _db.Reputation(sha256);
         // A hash checked three days ago is skipped, and one checked eight days ago is queued
         // again.
-        if (known is { } k && DateTime.UtcNow - k.CheckedAt < CacheFor) return;
+        if (known is { } k && DateTime.UtcNow - k.CheckedAtUtc < CacheFor) return;
         // TryAdd fails for a hash already waiting, so one file reported many times is looked up
         // once. Calling this after Dispose makes Add throw.
         if (_queued.TryAdd(sha256, 0)) _queue.Add((app, sha256));
@@ -78,7 +78,7 @@ public sealed class ReputationService : IDisposable
         { Total: 0 } => "Not known to VirusTotal",
         { Malicious: > 0 } r => $"Malicious ({r.Malicious} of {r.Total} engines)",
         { Suspicious: > 0 } r => $"Suspicious ({r.Suspicious} of {r.Total} engines)",
-        var r => $"Clean (0 of {r.Total} engines)",
+        { } r => $"Clean (0 of {r.Total} engines)",
     };
 
     private void Work()
@@ -128,7 +128,7 @@ public sealed class ReputationService : IDisposable
         if (malicious > 0)
             _alerts.Raise(AlertType.BadReputation, $"{app.DisplayName} is flagged as malicious",
                 $"{malicious} of {total} antivirus engines on VirusTotal flag {app.ExePath}. Consider blocking it (Firewall page).",
-                key: app.Key, uniqueKey: sha256);
+                appKey: app.Key, evidence: sha256);
     }
 
     /// <summary>malicious, suspicious and the total across engines, from an API response body.</summary>

@@ -9,7 +9,7 @@ public interface ITrafficSource : IDisposable
 {
     string? Error { get; }
     ConnectionTracker Connections { get; }
-    AppIdentity Resolve(int pid);
+    AppIdentity? Resolve(int pid);
     void Start();
     IReadOnlyList<AppRate> Sample(double elapsedSeconds, DateTime nowUtc);
 }
