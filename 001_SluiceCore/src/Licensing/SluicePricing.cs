@@ -97,7 +97,7 @@ public static class SluicePurchase
     }
 
     /// <summary>Fetch the sanctioned prices. Null if the fetch or parse fails (the caller keeps the fallback).</summary>
-    public static async Task<SluicePrices?> FetchPricesAsync(HttpClient http, CancellationToken ct = default)
+    public static async Task<SluicePrices?> FetchPricesAsync(HttpClient http, CancellationToken ct = default, string url = PricingUrl)
     {
         try
         {
@@ -107,7 +107,7 @@ public static class SluicePurchase
             timeout.CancelAfter(TimeSpan.FromSeconds(6));
             // ParsePrices also returns null on a bad reply. Network failure, timeout and an
             // unreadable reply therefore all come back as null.
-            return ParsePrices(await http.GetStringAsync(PricingUrl, timeout.Token));
+            return ParsePrices(await http.GetStringAsync(url, timeout.Token));
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {

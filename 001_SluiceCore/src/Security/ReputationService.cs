@@ -45,8 +45,12 @@ public sealed class ReputationService : IDisposable
     /// <summary>The last error, for the preferences page. Cleared when a lookup succeeds.</summary>
     public string? LastError { get; private set; }
 
-    public ReputationService(SluiceDatabase db, AlertCenter alerts, Func<string?> apiKey)
+    private readonly string _lookupUrl;
+
+    public ReputationService(SluiceDatabase db, AlertCenter alerts, Func<string?> apiKey,
+        string lookupUrl = "https://www.virustotal.com/api/v3/files/")
     {
+        _lookupUrl = lookupUrl;
         _db = db;
         _alerts = alerts;
         _apiKey = apiKey;
@@ -100,7 +104,7 @@ public sealed class ReputationService : IDisposable
         // The key may have been cleared while the hash waited in the queue.
         if (string.IsNullOrWhiteSpace(key)) return;
 
-        using var request = new HttpRequestMessage(HttpMethod.Get, "https://www.virustotal.com/api/v3/files/" + sha256);
+        using var request = new HttpRequestMessage(HttpMethod.Get, _lookupUrl + sha256);
         request.Headers.Add("x-apikey", key);
         // The send is synchronous on the worker thread. A 20-second timeout throws, and Work
         // records the message in LastError.

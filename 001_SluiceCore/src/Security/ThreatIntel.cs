@@ -27,13 +27,14 @@ public sealed class ThreatIntel
         "threat-ips.txt");
 
     readonly AlertCenter _alerts;
+    readonly string _source;
     /// <summary>
     /// The set is replaced whole, never changed in place, and volatile so that Check on another
     /// thread sees the latest set assigned by RefreshAsync or Load.
     /// </summary>
     volatile HashSet<string> _bad = new();
 
-    public ThreatIntel(AlertCenter alerts) => _alerts = alerts;
+    public ThreatIntel(AlertCenter alerts, string source = Source) => (_alerts, _source) = (alerts, source);
 
     /// <summary>How many addresses the blocklist currently holds.</summary>
     public int Count => _bad.Count;
@@ -51,7 +52,7 @@ public sealed class ThreatIntel
             {
                 using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
                 http.DefaultRequestHeaders.UserAgent.ParseAdd("Sluice/1.0 (Hollowbrook)");
-                var raw = await http.GetStringAsync(Source);
+                var raw = await http.GetStringAsync(_source);
                 Directory.CreateDirectory(Path.GetDirectoryName(CachePath)!);
                 await File.WriteAllTextAsync(CachePath, raw);
             }
