@@ -2,7 +2,7 @@
  * STAND-IN for the maker's site as Sluice calls it:
  * - the licence API (/v1/client/licenses/...): refuses every key, so licence checks stay in force;
  * - the update feed (/api/downloads/{slug}): the newest release under releases/{slug}/{version}/,
- *   with its real SHA-256, downloaded from /files/... on the https port;
+ *   with its real SHA-256, downloaded from /files/... on the https port of the host that was asked;
  * - the pricing JSON (/api/products/{slug}/pricing): pricing/{slug}.json as it is;
  * - registration (/api/register/code, /verify): refused;
  * - bug reports (/api/bugs): each one stored as a folder under bugs/.
@@ -18,7 +18,7 @@ public static class MakerSite
         app.MapPost("/v1/client/licenses/{action}", (string action) =>
             Results.BadRequest("License key not recognised."));
 
-        app.MapGet("/api/downloads/{slug}", (string slug) =>
+        app.MapGet("/api/downloads/{slug}", (string slug, HttpRequest request) =>
         {
             var newest = Directory.Exists(Path.Combine(data, "releases", slug))
                 ? Directory.GetFiles(Path.Combine(data, "releases", slug), "*.exe", SearchOption.AllDirectories)
@@ -32,7 +32,7 @@ public static class MakerSite
             {
                 fileName = name,
                 version = newest.Version!.ToString(),
-                url = $"https://127.0.0.1:{httpsPort}/files/{slug}/{newest.Version}/{Uri.EscapeDataString(name)}",
+                url = $"https://{request.Host.Host}:{httpsPort}/files/{slug}/{newest.Version}/{Uri.EscapeDataString(name)}",
                 sha256 = Convert.ToHexStringLower(SHA256.HashData(stream)),
                 sizeBytes = stream.Length,
             });
