@@ -43,7 +43,7 @@ public sealed partial class PopupWindow : Window
     InitializeComponent();
     _hwnd = WinRT.Interop.WindowNative.GetWindowHandle(this);
     SystemBackdrop = new DesktopAcrylicBackdrop();
-    Services.Theming.Attach(this, Root);
+    Services.Theming.Attach(this, Root, null);
 
     var p = OverlappedPresenter.Create();
     p.IsResizable = p.IsMaximizable = p.IsMinimizable = false;

@@ -58,7 +58,7 @@ internal sealed class TrayIconArt : IDisposable
     /// The icon for the current state. An icon that fails to render falls back to the logo pair.
     /// </summary>
     public nint For(TrayIconStyle style, bool active, double downBytesPerSecond,
-        AccentPalette accent, RateUnit unit, TraySpeedSize speedSize = TraySpeedSize.Combined)
+        AccentPalette accent, RateUnit unit, TraySpeedSize speedSize = TraySpeedSize.Large)
     {
         try
         {
@@ -155,7 +155,7 @@ internal sealed class TrayIconArt : IDisposable
         AccentPalette accent, RateUnit unit, TraySpeedSize size)
     {
         string top, bottom;
-        if (size == TraySpeedSize.Combined)
+        if (size == TraySpeedSize.Large)
         {
             top = RateFormat.Mega(downBytesPerSecond, unit);
             bottom = "";
@@ -190,9 +190,9 @@ internal sealed class TrayIconArt : IDisposable
             g.Clear(Color.Transparent);
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
 
-            // Combined: one number filling the icon. Otherwise two rows, the lower one in the
+            // Large: one number filling the icon. Otherwise two rows, the lower one in the
             // accent shade.
-            if (size == TraySpeedSize.Combined)
+            if (size == TraySpeedSize.Large)
             {
                 Fill(g, top, white, new RectangleF(0, 0, _size, _size));
             }

@@ -34,8 +34,8 @@ public sealed class AlertItem
     /// Exactly four types count as serious; every other type is not.
     /// </summary>
     public bool IsSerious =>
-        Alert.Type is AlertType.NewDestinationCountry or AlertType.SuspiciousConnection
-            or AlertType.FirewallRuleChanged or AlertType.WifiNetworkChanged;
+        Alert.Type is AlertType.ThreatHost or AlertType.BadReputation
+            or AlertType.ArpSpoofing or AlertType.EvilTwin;
 
     /// <summary>
     /// Static so it can be called without an alert; three types share the shield glyph, and any
@@ -43,15 +43,15 @@ public sealed class AlertItem
     /// </summary>
     public static string GlyphFor(AlertType type) => type switch
     {
-        AlertType.PublicIpChanged or AlertType.SuspiciousConnection or AlertType.ConnectionRateSpike
+        AlertType.ThreatHost or AlertType.BadReputation or AlertType.ArpSpoofing
             => Glyphs.Shield,
-        AlertType.DataCapReached or AlertType.DataCapApproaching => Glyphs.Chart,
-        AlertType.DevicePublicIpChanged => Glyphs.Devices,
-        AlertType.AppUsedCamera => Glyphs.Camera,
-        AlertType.AppUsedMicrophone => Glyphs.Microphone,
-        AlertType.WifiNetworkChanged => Glyphs.Wifi,
-        AlertType.FirewallRuleChanged => Glyphs.Warning,
-        AlertType.RemoteAccessSignIn => Glyphs.Remote,
+        AlertType.DataCap or AlertType.Bandwidth => Glyphs.Chart,
+        AlertType.NewDevice => Glyphs.Devices,
+        AlertType.Camera => Glyphs.Camera,
+        AlertType.Microphone => Glyphs.Microphone,
+        AlertType.EvilTwin => Glyphs.Wifi,
+        AlertType.DnsChanged or AlertType.ProxyChanged or AlertType.HostsChanged => Glyphs.Warning,
+        AlertType.RemoteDesktop => Glyphs.Remote,
         _ => Glyphs.Globe,
     };
 }

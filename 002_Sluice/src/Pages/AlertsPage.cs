@@ -37,7 +37,7 @@ public sealed partial class AlertsPage : Page
 		{
 			var box = new CheckBox
 			{
-				Content = type.Label(),
+				Content = AlertTypes.Label(type),
 				IsChecked = settings.IsOn(type),
 				Tag = type,
 			};

@@ -85,7 +85,7 @@ public sealed partial class AppearancePage : Page
         BackgroundOptions.SelectedIndex = (int)Settings.FlyoutBackground;
         TrayOptions.SelectedIndex = (int)Settings.TrayIconStyle;
         SpeedSizeOptions.SelectedIndex = (int)Settings.TraySpeedSize;
-        SpeedSizePanel.Visibility = Settings.TrayIconStyle == TrayIconStyle.Compact
+        SpeedSizePanel.Visibility = Settings.TrayIconStyle == TrayIconStyle.Speed
             ? Visibility.Visible
             : Visibility.Collapsed;
 
@@ -302,17 +302,17 @@ public sealed partial class AppearancePage : Page
     {
         // Every default is assigned before a single Save, giving one log line and one theme
         // reapply. HiddenApps is left as it is.
-        Settings.TraySpeedSize = TraySpeedSize.Regular;
-        Settings.Theme = ThemeChoice.FollowWindows;
+        Settings.TraySpeedSize = TraySpeedSize.Large;
+        Settings.Theme = ThemeChoice.System;
         Settings.Accent = "Teal";
-        Settings.HeaderStyle = HeaderStyle.FollowTheme;
+        Settings.HeaderStyle = HeaderStyle.Accent;
         Settings.HeaderColor = null;
         Settings.RateUnit = RateUnit.Bytes;
         Settings.FlyoutAppCount = 10;
-        Settings.FlyoutSort = FlyoutSort.TotalTraffic;
+        Settings.FlyoutSort = FlyoutSort.Total;
         Settings.CompactRows = false;
-        Settings.FlyoutBackground = FlyoutBackground.Arctic;
-        Settings.TrayIconStyle = TrayIconStyle.Detailed;
+        Settings.FlyoutBackground = FlyoutBackground.SeeThrough;
+        Settings.TrayIconStyle = TrayIconStyle.Logo;
         Save("Appearance reset to the SelroNix defaults.");
     }
 

@@ -64,7 +64,7 @@ public sealed partial class BugPage : Microsoft.UI.Xaml.Controls.Page
     private void Say(bool ok, string message)
     {
         StatusText.Text = message;
-        StatusText.Foreground = (Brush)Microsoft.UI.Xaml.Application.Current.Resources[ok ? "SystemFillColorSuccessBrush" : "SystemFillColorCriticalBrush"];
+        StatusText.Foreground = (Microsoft.UI.Xaml.Media.Brush)Microsoft.UI.Xaml.Application.Current.Resources[ok ? "SystemFillColorSuccessBrush" : "SystemFillColorCriticalBrush"];
     }
 
     private static byte[]? Capture(nint hwnd)

@@ -66,21 +66,21 @@ public sealed partial class PriorityPage : Page
     {
         // The status is fetched anew on each call and is not cached.
         var status = Services.SluiceServices.Priority();
-        // Only Throttling and NeedsSpeed get their own colour. Paused, Ready and any other state
+        // Only InForce and NeedsLineSpeed get their own colour. Paused, Waiting and any other state
         // show as informational.
         Status.Severity = status.State switch
         {
-            Core.Limits.PriorityState.Throttling => InfoBarSeverity.Success,
-            Core.Limits.PriorityState.NeedsSpeed => InfoBarSeverity.Warning,
+            Core.Limits.PriorityState.InForce => InfoBarSeverity.Success,
+            Core.Limits.PriorityState.NeedsLineSpeed => InfoBarSeverity.Warning,
             _ => InfoBarSeverity.Informational,
         };
         // Any state not named here, including one added later, reads "Not in use".
         Status.Title = status.State switch
         {
-            Core.Limits.PriorityState.Throttling => "Prioritising",
-            Core.Limits.PriorityState.NeedsSpeed => "Line speed needed",
+            Core.Limits.PriorityState.InForce => "Prioritising",
+            Core.Limits.PriorityState.NeedsLineSpeed => "Line speed needed",
             Core.Limits.PriorityState.Paused => "Paused",
-            Core.Limits.PriorityState.Ready => "Ready",
+            Core.Limits.PriorityState.Waiting => "Ready",
             _ => "Not in use",
         };
         Status.Message = status.Text;

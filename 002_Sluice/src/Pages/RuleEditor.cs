@@ -15,7 +15,7 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Media;
 using Sluice.Core.Rules;
 using Sluice.Services;
-using Sluice.Ui;
+using static Sluice.Ui;
 using Windows.Foundation;
 
 namespace Sluice.Pages;

@@ -54,7 +54,7 @@ public sealed partial class RulesPage : Page
     {
         // The menu item's Tag must exactly name a RuleKind member, or Enum.Parse throws.
         var kind = Enum.Parse<RuleKind>((string)((FrameworkElement)sender).Tag!);
-        var rule = await RuleEditor.EditAsync(XamlRoot, RuleEditor.NewRule(kind), add: true);
+        var rule = await RuleEditor.EditAsync(XamlRoot, RuleEditor.NewRule(kind), isNew: true);
         // A null result means the editor was cancelled, so nothing is added or saved.
         if (rule is null) return;
 
@@ -65,7 +65,7 @@ public sealed partial class RulesPage : Page
     async void OnEditClick(object sender, RoutedEventArgs e)
     {
         var item   = (RuleItem)((FrameworkElement)sender).Tag!;
-        var edited = await RuleEditor.EditAsync(XamlRoot, item.Rule, add: false);
+        var edited = await RuleEditor.EditAsync(XamlRoot, item.Rule, isNew: false);
         if (edited is null) return;
 
         var list = SluiceServices.Settings.Rules;

@@ -358,7 +358,7 @@ public sealed partial class WidgetPage : Page
 
     private void OnColoursResetClick(object sender, RoutedEventArgs e)
     {
-        Settings.WidgetCard = WidgetCardStyle.Automatic;
+        Settings.WidgetCard = WidgetCardStyle.Theme;
         // The chained assignment nulls all three colours, so each reverts to automatic. A later
         // switch to a Custom card then reseeds from the theme.
         Settings.WidgetCardColor = Settings.WidgetTextColor = Settings.WidgetHighlightColor = null;

@@ -95,14 +95,14 @@ public static class Theming
     /// </summary>
     public static HeaderLook Header() => _settings.HeaderStyle switch
     {
-        HeaderStyle.Transparent => new(new SolidColorBrush(Microsoft.UI.Colors.Transparent), ElementTheme.Default),
-        HeaderStyle.Accent => new(new LinearGradientBrush
+        HeaderStyle.Subtle => new(new SolidColorBrush(Microsoft.UI.Colors.Transparent), ElementTheme.Default),
+        HeaderStyle.Gradient => new(new LinearGradientBrush
         {
             StartPoint = new(0, .5), EndPoint = new(1, .5),
             GradientStops = { new() { Color = ToColor(Palette.Shades[5]), Offset = 0 },
                               new() { Color = ToColor(Palette.Shades[3]), Offset = 1 } },
         }, TextThemeOn(Palette.Shades[3])),
-        HeaderStyle.Color when _settings.HeaderColor is { } hex && AccentPalettes.TryParse(hex, out _)
+        HeaderStyle.Custom when _settings.HeaderColor is { } hex && AccentPalettes.TryParse(hex, out _)
             => new(new SolidColorBrush(ToColor(hex)), TextThemeOn(hex)),
         _ => new(new SolidColorBrush(ToColor(Palette.Shades[4])), TextThemeOn(Palette.Shades[4])),
     };

@@ -7,6 +7,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace Sluice.Widget;
 
@@ -40,7 +41,7 @@ sealed class GaugeWidget : WidgetView
             X1 = 100,
             Y1 = 100,
         };
-        _down = Text(18, "AccentTextFillColorPrimaryBrush", bold: true);
+        _down = Text(18, "AccentTextFillColorPrimaryBrush", strong: true);
         _up = Text(12, "TextFillColorSecondaryBrush");
 
         var arc = new Canvas { Width = 200, Height = 108 };

@@ -26,7 +26,7 @@ sealed class MeterWidget : WidgetView
         Background = Res("TextFillColorTertiaryBrush"),
         VerticalAlignment = VerticalAlignment.Bottom,
     };
-    readonly TextBlock _down = Text(11, "AccentTextFillColorPrimaryBrush", bold: true);
+    readonly TextBlock _down = Text(11, "AccentTextFillColorPrimaryBrush", strong: true);
     readonly TextBlock _up = Text(11, "TextFillColorSecondaryBrush");
 
     public MeterWidget()

@@ -10,7 +10,7 @@ namespace Sluice.Widget;
 // The bare numbers, which reads best over a busy picture.
 sealed class MinimalWidget : WidgetView
 {
-    readonly TextBlock _down = Text(18, "AccentTextFillColorPrimaryBrush", bold: true);
+    readonly TextBlock _down = Text(18, "AccentTextFillColorPrimaryBrush", strong: true);
     readonly TextBlock _up = Text(13, "TextFillColorSecondaryBrush");
 
     public MinimalWidget()

@@ -12,7 +12,7 @@ namespace Sluice.Widget;
 // The three busiest apps right now, with the two totals above them.
 sealed class TopAppsWidget : WidgetView
 {
-    readonly TextBlock _totals = Text(12, "AccentTextFillColorPrimaryBrush", bold: true);
+    readonly TextBlock _totals = Text(12, "AccentTextFillColorPrimaryBrush", strong: true);
 
     /// <summary>
     /// Exactly three row pairs are created up front. Update writes into these and never adds or

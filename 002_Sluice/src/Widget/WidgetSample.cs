@@ -14,7 +14,7 @@ public sealed record WidgetSample(
     double Down,
     double Up,
     IReadOnlyList<(double Down, double Up)> History,
-    IReadOnlyList<(string Name, double,double)> TopApps,
+    IReadOnlyList<(string Name, double Down, double Up)> TopApps,
     double DownScale,
     double UpScale)
 {

@@ -50,8 +50,8 @@ public abstract class WidgetView
         var paint = Paint;
         var clear = new SolidColorBrush(Colors.Transparent);
         // Ellipse corners use half the width, so a 150 by 150 body becomes a circle. Pill corners
-        // use half the height, so a 250 by 40 strip gets radius 20 and round ends. None draws
-        // nothing behind the design. Flat uses the card colour opaque and the text colour at alpha
+        // use half the height, so a 250 by 40 strip gets radius 20 and round ends. Transparent draws
+        // nothing behind the design. Custom uses the card colour opaque and the text colour at alpha
         // 0x28, and either falls back to transparent if its hex does not parse. Any other card
         // style takes the theme brushes.
         var body = new Border
@@ -66,14 +66,14 @@ public abstract class WidgetView
             },
             Background = paint.CardStyle switch
             {
-                WidgetCardStyle.None => clear,
-                WidgetCardStyle.Flat => Solid(paint.Card, 0xFF) ?? clear,
+                WidgetCardStyle.Transparent => clear,
+                WidgetCardStyle.Custom => Solid(paint.Card, 0xFF) ?? clear,
                 _ => Res("SolidBackgroundFillColorBaseBrush")
             },
             BorderBrush = paint.CardStyle switch
             {
-                WidgetCardStyle.None => clear,
-                WidgetCardStyle.Flat => Solid(paint.Text, 0x28) ?? clear,
+                WidgetCardStyle.Transparent => clear,
+                WidgetCardStyle.Custom => Solid(paint.Text, 0x28) ?? clear,
                 _ => Res("CardStrokeColorDefaultBrush")
             },
             BorderThickness = new Thickness(1),
