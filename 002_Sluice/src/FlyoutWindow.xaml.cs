@@ -334,7 +334,7 @@ public sealed partial class FlyoutWindow : Window
         DashboardRequested?.Invoke("updates");
 
         // Start a check unless an update has already been found.
-        if (SluiceUpdates.Found is null) SluiceUpdates.CheckAsync(userInitiated: true);
+        if (SluiceUpdates.Found is null) SluiceUpdates.CheckAsync(manual: true);
     }
 
     private void OnBuySluiceClick(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
