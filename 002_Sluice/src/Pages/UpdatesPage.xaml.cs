@@ -200,7 +200,7 @@ public sealed partial class UpdatesPage : Page
                     Progress.Value = p;
                     StatusText.Text = $"Downloading... {p}%";
                 }),
-                stageDirectory: stage);
+                folder: stage);
 
             StatusText.Text = "Checking the download...";
             // A throw from the signature check skips Apply and lands in the catch, so an unchecked
