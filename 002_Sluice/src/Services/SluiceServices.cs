@@ -84,7 +84,8 @@ public static class SluiceServices
     private static IReadOnlyList<AppRate> _rates = [];
     private static readonly List<(double Down, double Up)> _history = [];
     private static string _limitsApplied = "";
-    private static string? _error, _networks;
+    private static string? _networks;
+    private static readonly Dictionary<string, string?> _faults = [];
     private static bool? _access;
     private static DateTime _lastSample, _noticeAt, _lastFlush, _lastHour, _lastDay, _lastScan;
 
@@ -126,8 +127,8 @@ public static class SluiceServices
         }
         _traffic.Start();
         Firewall.ConnectionRequested += request => _ui.TryEnqueue(() => Ask(request));
-        Firewall.StatusChanged += () => _ui.TryEnqueue(() => Report(Firewall.Error));
-        _limits.StatusChanged += () => _ui.TryEnqueue(() => Report(_limits.DownloadError ?? _limits.UploadError));
+        Firewall.StatusChanged += () => _ui.TryEnqueue(() => Report("firewall", Firewall.Error));
+        _limits.StatusChanged += () => _ui.TryEnqueue(() => Report("limits", _limits.DownloadError ?? _limits.UploadError));
 
         _alerts = new AlertCenter(Database, Log, () => Settings.Alerts);
         _alerts.Raised += alert => _ui.TryEnqueue(() => OnAlert(alert));
@@ -217,7 +218,7 @@ public static class SluiceServices
         ViewModel.Update(top, !ViewModel.IsInteracting, ruleLimits, _rates, Settings.Groups);
         var (down, up) = (_rates.Sum(r => r.DownBytesPerSecond), _rates.Sum(r => r.UpBytesPerSecond));
         ViewModel.Totals = $"↓ {RateFormat.Format(down)}   ↑ {RateFormat.Format(up)}";
-        Report(_traffic.Error);
+        Report("traffic", _traffic.Error);
         if (ViewModel.HasNotice && now - _noticeAt > TimeSpan.FromSeconds(5)) ViewModel.Notice = null;
         Widget.Update(SampleOf(down, up));
         Housekeeping(now);
@@ -249,10 +250,11 @@ public static class SluiceServices
     }
 
     /// <summary>A new fault of the traffic monitor, the limiters or the firewall shows in the flyout and goes to the activity log.</summary>
-    private static void Report(string? error)
+    private static void Report(string source, string? error)
     {
-        if (error == _error) return;
-        _error = error;
+        // Each source keeps its own last fault, so one that clears doesn't make another's report again.
+        if (_faults.GetValueOrDefault(source) == error) return;
+        _faults[source] = error;
         if (error is null) return;
         (ViewModel.Notice, _noticeAt) = (error, DateTime.UtcNow);
         Log.Log(LogKind.Error, error);
