@@ -85,6 +85,17 @@ public class MachineTests
         Assert.Equal("Wrong access token.", (await RemoteClient.FetchAsync("127.0.0.1", port, "guess")).Error);
         Assert.StartsWith("Locked out", (await RemoteClient.FetchAsync("127.0.0.1", port, token)).Error);
 
+        // Another web service on the port: its page becomes a message, not an exception.
+        listener.Start();
+        var fetch = RemoteClient.FetchAsync("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, token);
+        using (var web = await listener.AcceptTcpClientAsync())
+        {
+            await web.GetStream().ReadAsync(new byte[4096]);
+            await web.GetStream().WriteAsync("HTTP/1.1 200 OK\r\nContent-Type: text/html\r\nContent-Length: 6\r\n\r\n<html>"u8.ToArray());
+            Assert.NotNull((await fetch).Error);
+        }
+        listener.Stop();
+
         Assert.True(RemoteAgent.IsLocalNetwork(IPAddress.Parse("172.20.1.1")));
         Assert.True(RemoteAgent.IsLocalNetwork(IPAddress.Parse("fd00::1")));
         Assert.False(RemoteAgent.IsLocalNetwork(IPAddress.Parse("172.32.1.1")));

@@ -129,12 +129,13 @@ public sealed class LimitController : ILimitController, IDisposable
     {
         _disposed = true;
         _requested.Set();
-        // After 5 s disposal goes on even if the worker is still applying.
-        _worker.Join(TimeSpan.FromSeconds(5));
+        // After 5 s disposal goes on even if the worker is still applying; the wake event is then
+        // left to it, so its next wait still finds it and ends.
+        var ended = _worker.Join(TimeSpan.FromSeconds(5));
         _download.Dispose();
         _uploadShare.Dispose();
         // Removing the QoS policies here means no upload cap outlives the controller.
         _upload.RemoveAll();
-        _requested.Dispose();
+        if (ended) _requested.Dispose();
     }
 }

@@ -47,8 +47,8 @@ public sealed class WmiQosPolicyStore : IQosPolicyStore
 
         // The caller owns every returned object and must dispose it, as Names and Remove do in
         // their finally blocks.
-        return klass
-            .GetInstances(options)
+        using var instances = klass.GetInstances(options);
+        return instances
             .Cast<ManagementObject>()
             .ToList();
     }

@@ -83,8 +83,8 @@ public sealed class RemoteAgent : IDisposable
             try { ctx = _listener.GetContext(); }
             catch (Exception) { if (!_running) break; continue; }
             // The response is closed here for every request, including the early returns in Handle
-            // that only set a status code.
-            try { Handle(ctx); } catch (Exception) { }
+            // that only set a status code; a failure in Handle answers 500.
+            try { Handle(ctx); } catch (Exception) { try { ctx.Response.StatusCode = 500; } catch (Exception) { } }
             finally { try { ctx.Response.Close(); } catch (Exception) { } }
         }
     }

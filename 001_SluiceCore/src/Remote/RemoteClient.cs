@@ -53,6 +53,11 @@ public static class RemoteClient
             // Connection failures such as a refused or unreachable host arrive here.
             return (null, "Offline: " + ex.Message);
         }
+        catch (JsonException)
+        {
+            // A success whose body isn't a summary, such as another web service on that port.
+            return (null, "Answered, but not with a summary.");
+        }
     }
 
     /// <summary>

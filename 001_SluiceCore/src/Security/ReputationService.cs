@@ -124,7 +124,8 @@ public sealed class ReputationService : IDisposable
         }
 
         using var stream = response.Content.ReadAsStream();
-        var (malicious, suspicious, total) = ParseStats(JsonDocument.Parse(stream));
+        using var json = JsonDocument.Parse(stream);
+        var (malicious, suspicious, total) = ParseStats(json);
         _db.SaveReputation(sha256, malicious, suspicious, total, DateTime.UtcNow);
         LastError = null;
 

@@ -187,7 +187,7 @@ public sealed class SluiceDatabase : IDisposable
             foreach (var d in devices)
             {
                 Run(cmd, d.Mac, d.Ip, d.Name, d.Vendor, ToUnix(nowUtc));
-                if (!known.Contains(d.Mac)) added.Add(d.Mac);
+                if (known.Add(d.Mac)) added.Add(d.Mac);
             }
         });
         return added;
