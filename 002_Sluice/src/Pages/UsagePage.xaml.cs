@@ -67,13 +67,16 @@ public sealed partial class UsagePage : Page
         // Details are matched to totals by index, so they must come back in the same order and
         // with the same count.
         var details = UsageNames.Details(totals);
+        // The new list drops the selection; with _chartApp cleared first, OnAppSelected ignores that.
+        var chosen = _chartApp;
+        _chartApp = null;
         _rows = totals.Select((t, i) => new UsageRow(t, grand) { Detail = details[i] }).ToList();
         AppList.ItemsSource = _rows;
         AppsEmpty.Visibility = _rows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
 
         // A bar that vanished takes its selection with it.
-        var keep = _rows.FirstOrDefault(r => r.Total.AppKey == _chartApp);
-        if (keep is null) _chartApp = null;
+        var keep = _rows.FirstOrDefault(r => r.Total.AppKey == chosen);
+        _chartApp = keep?.Total.AppKey;
         AppList.SelectedItem = keep;
 
         DrawChart(period);

@@ -169,8 +169,8 @@ public static class Theming
         root.RequestedTheme = Theme;
         OnTheme();
         // Under the System choice, a Windows theme switch changes root.ActualTheme, which repaints
-        // the header without any Changed event.
-        root.ActualThemeChanged += (_, __) => OnTheme();
+        // the row brushes and the header without any Changed event.
+        root.ActualThemeChanged += (_, __) => { SetAccent(); OnTheme(); };
         Changed += OnChanged;
         // Unsubscribing on close stops the static Changed event from keeping a closed window alive
         // and repainting it.
@@ -182,7 +182,7 @@ public static class Theming
     {
         ThemeChoice.Light => false,
         ThemeChoice.Dark => true,
-        _ => Application.Current.RequestedTheme == ApplicationTheme.Dark,
+        _ => new UISettings().GetColorValue(UIColorType.Background) == Microsoft.UI.Colors.Black,
     };
 
     /// <summary>

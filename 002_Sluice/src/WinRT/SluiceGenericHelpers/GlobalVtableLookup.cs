@@ -400,10 +400,10 @@ namespace WinRT.SluiceGenericHelpers
             }
 
             // In the Windows Runtime name, IEnumerable<T> appears as IIterable`1 and System.Char
-            // as Char.
+            // as Char16.
             if (typeName == "ABI.System.Collections.Generic.ToAbiEnumeratorAdapter`1[System.Collections.Generic.IEnumerable`1[System.Char]]")
             {
-                return "Windows.Foundation.Collections.IIterator`1<Windows.Foundation.Collections.IIterable`1<Char>>";
+                return "Windows.Foundation.Collections.IIterator`1<Windows.Foundation.Collections.IIterable`1<Char16>>";
             }
 
             // INotifyPropertyChanged is named by its Microsoft.UI.Xaml.Data form, as in the first
