@@ -47,7 +47,7 @@ public sealed class WindowsFirewallStore : IFirewallStore
             bool inbound = (int)rule.Direction == DirectionIn;
             bool allow = (int)rule.Action == ActionAllow;
 
-            result.Add(new FirewallRule(name, group, inbound, allow, program, null, null, int.MaxValue));
+            result.Add(new FirewallRule(name, group, inbound, allow, program, null, null, FirewallRule.AllProfiles));
         }
 
         return result;

@@ -14,7 +14,7 @@ public sealed class AppGroup
     public List<AppRef> Apps { get; set; } = new();
 
     /// The shared preset.
-    public int Step { get; set; } = 10;
+    public int Step { get; set; } = LimitSteps.Unlimited;
 
     public bool Contains(string appKey) => Apps.Any(a => a.Key == appKey);
 }

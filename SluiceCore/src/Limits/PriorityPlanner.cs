@@ -80,8 +80,8 @@ public static class PriorityPlanner
 
         // Each direction is floored at 16,384 B/s: a down line of 10,485,760 B/s at the default
         // 0.70 gives 7,340,032, while a 20,000 B/s line gives 14,000, which is raised to 16,384.
-        var down = Math.Max(16 * 1024, (long)(ladder.DownLinkBytesPerSecond * others));
-        var up = Math.Max(16 * 1024, (long)(ladder.UpLinkBytesPerSecond * others));
+        var down = Math.Max(LimitLadder.MinimumBytesPerSecond, (long)(ladder.DownLinkBytesPerSecond * others));
+        var up = Math.Max(LimitLadder.MinimumBytesPerSecond, (long)(ladder.UpLinkBytesPerSecond * others));
 
         // The share keys every priority app, running or not.
         var keys = apps.Select(a => a.Key).ToHashSet();

@@ -12,6 +12,7 @@ using System.Text;
 using Sluice.Core.Alerts;
 using Sluice.Core.Firewall;
 using Sluice.Core.Limits;
+using Sluice.Core.Remote;
 using Sluice.Core.Rules;
 using Sluice.Core.Traffic;
 
@@ -26,7 +27,7 @@ public sealed class SluiceSettings
     public List<AppLimitSetting> Limits { get; set; } = new();
 
     /// <summary>The in-between ceiling for apps with neither a usual ceiling nor a rule.</summary>
-    public int AllAppsStep { get; set; } = 10;
+    public int AllAppsStep { get; set; } = LimitSteps.Unlimited;
     /// <summary>
     /// Both link speeds default to 0 and are the only inputs Ladder passes to LimitLadder.ForLink.
     /// </summary>
@@ -125,7 +126,7 @@ public sealed class SluiceSettings
     /// This is the same default as RemotePc.Port, so a peer left on defaults can be reached without
     /// changing either.
     /// </summary>
-    public int RemoteAgentPort { get; set; } = 47110;
+    public int RemoteAgentPort { get; set; } = RemoteAgent.DefaultPort;
 
     /// <summary>The token others must present. Kept protected on the machine.</summary>
     public string? RemoteTokenProtected { get; set; }
@@ -227,7 +228,7 @@ public sealed class RemotePc
     public Guid Id { get; set; } = Guid.NewGuid();
     public string Name { get; set; } = "";
     public string Address { get; set; } = "";
-    public int Port { get; set; } = 47110;
+    public int Port { get; set; } = RemoteAgent.DefaultPort;
 
     /// <summary>The other machine's agent token, protected with DPAPI on this machine.</summary>
     public string? TokenProtected { get; set; }
