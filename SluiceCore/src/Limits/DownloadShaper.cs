@@ -67,32 +67,32 @@ public sealed class DownloadShaper
         {
             // The private bucket polices on its own; every shared pool reserves independently and the packet
             // is sent on the latest of their times — a packet isn't on the wire until the slowest pool lets it.
-            List<TokenBucket>? platforms = null;
+            List<TokenBucket>? buckets = null;
             if (_limits.TryGetValue(appKey, out var budget))
             {
                 // A zero or negative private budget blocks before any bucket is charged.
                 if (budget <= 0) return (PacketVerdict.Drop, 0);
-                platforms = new() { Bucket(_buckets, appKey, budget, nowSeconds) };
+                buckets = new() { Bucket(_buckets, appKey, budget, nowSeconds) };
             }
             foreach (var shared in _shared)
             {
                 if (!shared.Covers(appKey)) continue;
                 if (shared.BytesPerSecond <= 0) return (PacketVerdict.Drop, 0); // a zero budget blocks all the same
-                (platforms ??= new()).Add(Bucket(_sharedBuckets, shared.Id, shared.BytesPerSecond, nowSeconds));
+                (buckets ??= new()).Add(Bucket(_sharedBuckets, shared.Id, shared.BytesPerSecond, nowSeconds));
             }
-            if (platforms is null) return (PacketVerdict.Pass, 0); // this app isn't limited
+            if (buckets is null) return (PacketVerdict.Pass, 0); // this app isn't limited
 
             var delay = 0.0;
             // Every bucket is charged before the wait is known. If the private bucket asks 0.05 s
             // and a shared one asks 0.2 s, the packet waits 0.2 s.
-            foreach (var bucket in platforms) delay = Math.Max(delay, bucket.Reserve(bytes, nowSeconds));
+            foreach (var bucket in buckets) delay = Math.Max(delay, bucket.Reserve(bytes, nowSeconds));
 
             if (delay <= 0) return (PacketVerdict.Pass, 0);
             if (delay > MaxQueueDelaySeconds)
             {
                 // A dropped packet gets its bytes back from every bucket, so a 0.4 s wait drops
                 // the packet and takes nothing from any budget.
-                foreach (var bucket in platforms) bucket.Refund(bytes);
+                foreach (var bucket in buckets) bucket.Refund(bytes);
                 return (PacketVerdict.Drop, 0);
             }
             return (PacketVerdict.Delay, delay);

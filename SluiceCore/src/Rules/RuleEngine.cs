@@ -17,7 +17,7 @@ public sealed record ActiveRule(RuleSetting Rule, string Reason);
 public sealed record RuleLimit(int Step, string RuleName, string ExePath, string DisplayName);
 
 /// <summary>Works out which rules apply at a given moment and what limit each one puts on which apps.</summary>
-public static partial class RuleEngine
+public static class RuleEngine
 {
     /// <summary>The name an "All apps" limit goes by in the traffic log and on limited apps.</summary>
     public const string AllAppsName = "All apps";

@@ -115,10 +115,10 @@ public sealed class RuleRunner
             // Null stands for all apps in both the database and the pending totals.
             IReadOnlyCollection<string>? keys = r.AllApps ? null : r.Apps.Select(a => a.Key).ToHashSet();
             // The local period start is converted to UTC for the database query.
-            var localStart = RuleEngine.PeriodStart(r.Period, localNow).ToUniversalTime();
+            var periodStartUtc = RuleEngine.PeriodStart(r.Period, localNow).ToUniversalTime();
             try
             {
-                var (rx, tx) = _log.Database.TotalSince(localStart, keys);
+                var (rx, tx) = _log.Database.TotalSince(periodStartUtc, keys);
                 var (prx, ptx) = _log.Pending(keys);
                 _capUsage[r.Id] = rx + tx + prx + ptx;
             }

@@ -59,7 +59,7 @@ public sealed class PrivacyWatcher : IDisposable
     {
         // A program that merely started using the microphone and then stopped between two checks would be
         // missed, so the interval is short. Reading a few small registry keys costs nothing.
-        var wifiCheckedAt = 0;
+        var pass = 0;
         while (!_stop.IsCancellationRequested)
         {
             try
@@ -68,12 +68,12 @@ public sealed class PrivacyWatcher : IDisposable
                 _microphone = CheckDevice("microphone", _microphone, AlertType.Microphone, "microphone");
                 // The counter starts at 0, so Wi-Fi is checked on the first pass and then on
                 // passes 6, 12 and so on, roughly every 30 seconds with the five-second wait.
-                if (wifiCheckedAt % 6 == 0) CheckWifi();
+                if (pass % 6 == 0) CheckWifi();
             }
             catch (Exception) { /* privacy reading is best-effort */ }
             // An exception in one check skips the remaining checks for that pass only. The counter
             // and the wait still run, so the schedule keeps going.
-            wifiCheckedAt++;
+            pass++;
             // WaitOne returns as soon as _stop is cancelled, and the loop condition then ends the
             // thread.
             _stop.Token.WaitHandle.WaitOne(TimeSpan.FromSeconds(5));
@@ -110,10 +110,10 @@ public sealed class PrivacyWatcher : IDisposable
             // Programs that are not Store apps are listed one level further down, with # in place of \.
             if (name == "NonPackaged")
             {
-                using var packaged = root.OpenSubKey(name);
-                foreach (var sub in packaged?.GetSubKeyNames() ?? Array.Empty<string>())
+                using var nonPackaged = root.OpenSubKey(name);
+                foreach (var sub in nonPackaged?.GetSubKeyNames() ?? Array.Empty<string>())
                 {
-                    using var key = packaged!.OpenSubKey(sub);
+                    using var key = nonPackaged!.OpenSubKey(sub);
                     // A subkey "C:#Tools#app.exe" becomes "C:\Tools\app.exe" and then "app". Two
                     // programs with the same file name in different folders merge into one entry.
                     if (IsActive(key)) result.Add(Path.GetFileNameWithoutExtension(sub.Replace('#', '\\')));

@@ -56,7 +56,7 @@ public sealed class ConnectionTracker
             _pending = new Dictionary<Key, (long, long)>(batch.Count);
         }
 
-        var out_ = new Dictionary<(string Path, string Remote, ushort Port, byte Protocol), ConnectionDelta>();
+        var merged = new Dictionary<(string AppKey, string Remote, ushort Port, byte Protocol), ConnectionDelta>();
         foreach (var (key, bytes) in batch)
         {
             var app = resolve(key.Pid);
@@ -69,12 +69,12 @@ public sealed class ConnectionTracker
             // bytes from the same TCP endpoint yield one delta with 800 down.
             var remote = key.Remote.IsIPv4MappedToIPv6 ? key.Remote.MapToIPv4().ToString() : key.Remote.ToString();
             var k = (app.Key, remote, key.Port, key.Protocol);
-            out_[k] = out_.TryGetValue(k, out var prev)
+            merged[k] = merged.TryGetValue(k, out var prev)
                 ? prev with { DownBytes = prev.DownBytes + bytes.Down, UpBytes = prev.UpBytes + bytes.Up }
                 : new ConnectionDelta(app, remote, key.Port, key.Protocol, bytes.Down, bytes.Up);
         }
 
-        return out_.Values.ToList();
+        return merged.Values.ToList();
     }
 
     private readonly record struct Key(int Pid, IPAddress Remote, ushort Port, byte Protocol);

@@ -97,10 +97,10 @@ public sealed class ProcessResolver
         try
         {
             // Missing or unreadable: fall back rather than failing the sample.
-            var it = FileVersionInfo.GetVersionInfo(exePath).FileDescription;
+            var description = FileVersionInfo.GetVersionInfo(exePath).FileDescription;
             // A description that trims to nothing, or is still over 40 characters after cutting,
             // yields null, and the file name is used instead.
-            if (NameFromDescription(it) is { } name)
+            if (NameFromDescription(description) is { } name)
             {
                 return name;
             }

@@ -21,5 +21,5 @@ public static class ReorderHold
     /// open, or shortly after the pointer last moved over the list.
     /// </summary>
     public static bool Holds(bool pointerPressed, bool menuOpen, bool pointerOnList, DateTime lastPointerMoveUtc, DateTime nowUtc)
-        => pointerPressed | menuOpen || (pointerOnList && nowUtc - lastPointerMoveUtc < AfterMove);
+        => pointerPressed || menuOpen || (pointerOnList && nowUtc - lastPointerMoveUtc < AfterMove);
 }
