@@ -86,10 +86,10 @@ public sealed class DemoNetwork : ITrafficSource, ILimitController
             if (!app.Running || blocked.Contains(app.App.Key)) continue;
 
             // Offsets i and i + 20 let download and upload drift independently.
-            var w = Wave(t, i);
-            var w2 = Wave(t, i + 20);
-            var downRate = app.DownPerSecond * w;
-            var upRate = app.UpPerSecond * w2;
+            var downWave = Wave(t, i);
+            var upWave = Wave(t, i + 20);
+            var downRate = app.DownPerSecond * downWave;
+            var upRate = app.UpPerSecond * upWave;
 
             if (limits.TryGetValue(app.App.Key, out var cap))
             {
