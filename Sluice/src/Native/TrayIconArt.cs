@@ -175,8 +175,8 @@ internal sealed class TrayIconArt : IDisposable
 
         // While paused, the ink is drawn at alpha 150 and the accent is skipped, so both rows
         // share one colour.
-        var white = active ? Ink : Color.FromArgb(150, Ink);
-        var accentColour = white;
+        var ink = active ? Ink : Color.FromArgb(150, Ink);
+        var accentColour = ink;
         // A light taskbar takes shade 5 and a dark one shade 1; a shade that fails to parse leaves
         // the lower row in ink.
         if (active && AccentPalettes.TryParse(accent.Shades[light ? 5 : 1], out var shade))
@@ -194,11 +194,11 @@ internal sealed class TrayIconArt : IDisposable
             // accent shade.
             if (size == TraySpeedSize.Large)
             {
-                Fill(g, top, white, new RectangleF(0, 0, _size, _size));
+                Fill(g, top, ink, new RectangleF(0, 0, _size, _size));
             }
             else
             {
-                Fill(g, top, white, new RectangleF(0, 0, _size, _size * 0.6f));
+                Fill(g, top, ink, new RectangleF(0, 0, _size, _size * 0.6f));
                 // At size 16, the top row spans y 0 to 9.6 and the lower row y 10.88 to 16, with a
                 // gap between them.
                 Fill(g, bottom, accentColour, new RectangleF(0, _size * 0.68f, _size, _size * 0.32f));

@@ -38,28 +38,28 @@ public sealed class RemotePcItem : Sluice.ViewModels.Observable
 
     public async Task RefreshAsync()
     {
-        var (s, err) = await SluiceServices.Pc.FetchRemoteAsync(Pc);
+        var (summary, error) = await SluiceServices.Pc.FetchRemoteAsync(Pc);
         // A null snapshot means offline, and the status shows the returned error or "Offline."
         // when there is none.
-        if (s is null) { IsOnline = false; Status = err ?? "Offline."; return; }
+        if (summary is null) { IsOnline = false; Status = error ?? "Offline."; return; }
 
         IsOnline = true;
-        Rates = "↓ " + RateFormat.Format(s.DownBytesPerSecond) + "   ↑ " + RateFormat.Format(s.UpBytesPerSecond);
+        Rates = "↓ " + RateFormat.Format(summary.DownBytesPerSecond) + "   ↑ " + RateFormat.Format(summary.UpBytesPerSecond);
         // Being unlicensed outranks the limits state: licensed with limits disabled reads "limits
         // paused".
-        Status = s.Machine + " · Sluice " + s.Version + " · "
-               + (!s.Licensed ? "not licensed" : s.LimitsEnabled ? "limits on" : "limits paused")
-               + " · firewall " + s.FirewallMode;
+        Status = summary.Machine + " · Sluice " + summary.Version + " · "
+               + (!summary.Licensed ? "not licensed" : summary.LimitsEnabled ? "limits on" : "limits paused")
+               + " · firewall " + summary.FirewallMode;
         // One line per app, for example "Name: ↓ x  ↑ y"; an empty list shows "Quiet right now."
         // instead.
-        TopApps = s.TopApps.Count == 0
+        TopApps = summary.TopApps.Count == 0
             ? "Quiet right now."
-            : string.Join("\n", s.TopApps.Select(a =>
+            : string.Join("\n", summary.TopApps.Select(a =>
                 $"{a.Name}: ↓ {RateFormat.Format(a.DownBytesPerSecond)}  ↑ {RateFormat.Format(a.UpBytesPerSecond)}"));
         // Empty when nothing is unread; 3 unread with a recent alert titled T gives "3 unread
         // alerts: T", and only the first recent alert is named.
-        Alerts = s.UnreadAlerts == 0 ? ""
-            : $"{s.UnreadAlerts} unread alert{(s.UnreadAlerts == 1 ? "" : "s")}"
-              + (s.RecentAlerts.Count > 0 ? ": " + s.RecentAlerts[0].Title : "");
+        Alerts = summary.UnreadAlerts == 0 ? ""
+            : $"{summary.UnreadAlerts} unread alert{(summary.UnreadAlerts == 1 ? "" : "s")}"
+              + (summary.RecentAlerts.Count > 0 ? ": " + summary.RecentAlerts[0].Title : "");
     }
 }

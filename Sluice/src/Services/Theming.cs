@@ -224,7 +224,7 @@ public static class Theming
         // Inside a theme dictionary, its own entries win over those of its merges.
         if (theme.TryGetValue(key, out var value)) return value;
         foreach (var merged in theme.MergedDictionaries)
-            if (FindIn(merged, key, depth + 1) is { } value2) return value2;
+            if (FindIn(merged, key, depth + 1) is { } nested) return nested;
         return null;
     }
 
@@ -251,10 +251,10 @@ public static class Theming
         // Secondary text is not tied to the accent: white at alpha 197 on dark, black at alpha 158
         // on light.
         SecondaryText.Color = IsDark ? Windows.UI.Color.FromArgb(197, 255, 255, 255) : Windows.UI.Color.FromArgb(158, 0, 0, 0);
-        var which = ToColor(Palette.Shades[IsDark ? 1 : 4]);
+        var edge = ToColor(Palette.Shades[IsDark ? 1 : 4]);
         // The tint reuses the edge shade (1 on dark, 4 on light) at alpha 56 or 38, about 22% or
         // 15% opaque.
-        PriorityTint.Color = Windows.UI.Color.FromArgb(IsDark ? (byte)56 : (byte)38, which.R, which.G, which.B);
+        PriorityTint.Color = Windows.UI.Color.FromArgb(IsDark ? (byte)56 : (byte)38, edge.R, edge.G, edge.B);
         PriorityEdge.Color = ToColor(Palette.Shades[IsDark ? 1 : 4]);
     }
 
@@ -285,9 +285,9 @@ public static class Theming
         // Only existing SolidColorBrush entries are changed, and in place, so holders of the brush
         // see the new colour; for example, AccentFillColorDefaultBrush gets shade 4 in light and 1
         // in dark.
-        foreach (var (key, li, di) in AccentBrushes)
+        foreach (var (key, lightIndex, darkIndex) in AccentBrushes)
             if (theme.TryGetValue(key, out var brush) && brush is SolidColorBrush s)
-                s.Color = ToColor(Palette.Shades[light ? li : di]);
+                s.Color = ToColor(Palette.Shades[light ? lightIndex : darkIndex]);
         foreach (var merged in theme.MergedDictionaries) RecolourTheme(merged, light, depth + 1);
     }
 

@@ -89,12 +89,12 @@ sealed class GaugeWidget : WidgetView
         _value.Visibility = s.DownFraction > 0.003 ? Visibility.Visible : Visibility.Collapsed;
 
         // The arc starts on the left and sweeps up over the top.
-        double a = (180 + 180 * s.DownFraction) * Math.PI / 180;
+        double angle = (180 + 180 * s.DownFraction) * Math.PI / 180;
         // The needle is 62 long, inside the arc radius of 80. A fraction of 0 gives 180 degrees
         // and a tip at (38, 100). A fraction of 0.5 gives (100, 38), straight up because y grows
         // downward. A fraction of 1 gives (162, 100).
-        _needle.X2 = 100 + 62 * Math.Cos(a);
-        _needle.Y2 = 100 + 62 * Math.Sin(a);
+        _needle.X2 = 100 + 62 * Math.Cos(angle);
+        _needle.Y2 = 100 + 62 * Math.Sin(angle);
         _down.Text = "↓ " + Rate(s.Down);
         _up.Text = "↑ " + Rate(s.Up);
     }
