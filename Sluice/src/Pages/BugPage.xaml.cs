@@ -9,7 +9,6 @@ using Microsoft.UI.Xaml.Media;
 using Sluice.Services;
 using System.Drawing;
 using System.Drawing.Imaging;
-using System.Net.Http;
 using System.Runtime.InteropServices;
 
 namespace Sluice.Pages;
@@ -53,7 +52,7 @@ public sealed partial class BugPage : Microsoft.UI.Xaml.Controls.Page
         // twice.
         SendButton.IsEnabled = false;
         Say(true, "Sending...");
-        var answer = await SelroNix.Ui.BugReports.SendAsync("SLU", "Sluice", DescriptionBox.Text, EmailBox.Text, AttachBox.IsChecked == true ? _screenshot : null, (HttpMessageHandler?)null, "https://selronix.example");
+        var answer = await SelroNix.Ui.BugReports.SendAsync("SLU", "Sluice", DescriptionBox.Text, EmailBox.Text, AttachBox.IsChecked == true ? _screenshot : null, null, "https://selronix.example");
         Say(answer.Ok, answer.Message);
         // After a successful send the form is frozen and Send stays disabled; after a failure only
         // Send is re-enabled, so the user can retry.

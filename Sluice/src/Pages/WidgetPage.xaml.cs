@@ -215,10 +215,9 @@ public sealed partial class WidgetPage : Page
         // The chosen opacity level wears the accent colour.
         foreach (var button in Levels.Children.OfType<Button>())
         {
-            var element = (FrameworkElement)button;
             // A null style clears the local style and returns the button to the default look. For
             // example, a button tagged 60 wears the accent only while the opacity is 60.
-            element.Style = (int)element.Tag == widget.Opacity
+            button.Style = (int)button.Tag == widget.Opacity
                 ? (Style)Application.Current.Resources["AccentButtonStyle"]
                 : null;
         }
@@ -232,7 +231,7 @@ public sealed partial class WidgetPage : Page
     /// <summary>Shows the colour options' state: the radios, the swatches, and the pickers.</summary>
     private void LoadColours()
     {
-        var c = WidgetColors.From(Settings);
+        var colours = WidgetColors.From(Settings);
 
         // Relies on the radio items Automatic, Transparent and Custom being in the same order as
         // the WidgetCardStyle values; OnCardChanged casts the index back the same way.
@@ -247,11 +246,11 @@ public sealed partial class WidgetPage : Page
         HighlightColourButton.Visibility = Settings.WidgetHighlightColor is null ? Visibility.Collapsed : Visibility.Visible;
 
         // The pickers seed with the colour in use, so a flyout opens on what the user has.
-        var card = c.Card ?? (Theming.IsDark ? "#202020" : "#F3F3F3");
+        var card = colours.Card ?? (Theming.IsDark ? "#202020" : "#F3F3F3");
         // Unset colours fall back to the theme: card #202020 dark or #F3F3F3 light, text white or
         // #1A1A1A, and highlight the palette shade at index 1 in dark or 4 in light.
-        var text = c.Text ?? (Theming.IsDark ? "#FFFFFF" : "#1A1A1A");
-        var highlight = c.Highlight ?? Theming.Palette.Shades[Theming.IsDark ? 1 : 4];
+        var text = colours.Text ?? (Theming.IsDark ? "#FFFFFF" : "#1A1A1A");
+        var highlight = colours.Highlight ?? Theming.Palette.Shades[Theming.IsDark ? 1 : 4];
 
         CardPicker.Color = Theming.ToColor(card);
         TextPicker.Color = Theming.ToColor(text);

@@ -54,7 +54,7 @@ public abstract class WidgetView
         // nothing behind the design. Custom uses the card colour opaque and the text colour at alpha
         // 0x28, and either falls back to transparent if its hex does not parse. Any other card
         // style takes the theme brushes.
-        var body = new Border
+        return new Border
         {
             Width = size.Width,
             Height = size.Height,
@@ -79,8 +79,6 @@ public abstract class WidgetView
             BorderThickness = new Thickness(1),
             Child = Root
         };
-
-        return body;
     }
 
     /// <summary>
