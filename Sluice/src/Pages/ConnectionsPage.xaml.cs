@@ -8,6 +8,7 @@ using System.Linq;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Navigation;
+using Sluice.Core.Network;
 using Sluice.Core.Storage;
 using Sluice.Core.Traffic;
 using Sluice.Services;
@@ -139,7 +140,7 @@ public sealed partial class ConnectionsPage : Page
                     c.Row.HostName,
                     c.Address,
                     c.Row.Port,
-                    c.Row.Protocol == 17 ? "UDP" : "TCP",
+                    c.Row.Protocol == PortOwnerTable.Udp ? "UDP" : "TCP",
                     c.Row.DownBytes,
                     c.Row.UpBytes,
                     c.Row.LastSeenUtc.ToLocalTime().ToString("yyyy-MM-dd HH:00")

@@ -126,8 +126,8 @@ public sealed partial class GroupsPage : Page
         // does not save anything.
         var slider = new Slider
         {
-            Minimum = 0,
-            Maximum = 10,
+            Minimum = LimitSteps.Blocked,
+            Maximum = LimitSteps.Unlimited,
             StepFrequency = 1,
             SnapsTo = SliderSnapsTo.StepValues,
             Value = group.Step,

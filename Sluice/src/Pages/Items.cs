@@ -6,6 +6,7 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
+using Sluice.Core.Network;
 using Sluice.Core.Rules;
 using Sluice.Core.Storage;
 using Sluice.Services;
@@ -92,7 +93,7 @@ public sealed class ConnectionItem(ConnectionRow row)
     public string App => Row.AppName ?? Row.AppKey;
     public string Host => Row.HostName ?? "—";
     public string Address => Row.Remote;
-    public string Port => $"{Row.Port} {(Row.Protocol == 17 ? "UDP" : "TCP")}";
+    public string Port => $"{Row.Port} {(Row.Protocol == PortOwnerTable.Udp ? "UDP" : "TCP")}";
     public string Down => UsageRow.Bytes(Row.DownBytes);
     public string Up => UsageRow.Bytes(Row.UpBytes);
     public string LastSeen => Row.LastSeenUtc.ToLocalTime().ToString("d MMM HH:00");

@@ -7,6 +7,7 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Navigation;
+using Sluice.Core.Remote;
 using Sluice.Core.Settings;
 using Sluice.Services;
 
@@ -67,24 +68,24 @@ public sealed partial class RemotePage : Page
         var s = SluiceServices.Settings;
         // If Unprotect returns null, a hint shows in place of the token.
         Token.Text = SluiceSettings.Unprotect(s.RemoteTokenProtected) ?? "(created when you switch sharing on)";
-        var a = SluiceServices.Pc.LocalAddresses();
+        var addresses = SluiceServices.Pc.LocalAddresses();
         var status = SluiceServices.RemoteStatus();
         // The name-and-address prefix appears only when at least one local address is found.
-        ThisPc.Text = (a.Count == 0 ? "" : $"This PC: {SluiceServices.Pc.MachineName} at {string.Join(", ", a)}. ") + status;
+        ThisPc.Text = (addresses.Count == 0 ? "" : $"This PC: {SluiceServices.Pc.MachineName} at {string.Join(", ", addresses)}. ") + status;
     }
 
     private void OnShareToggled(object sender, RoutedEventArgs e)
     {
         if (_loading) return;
         // An empty NumberBox has the value NaN, so the port falls back to 47110.
-        var port = double.IsNaN(Port.Value) ? 47110 : (int)Port.Value;
+        var port = double.IsNaN(Port.Value) ? RemoteAgent.DefaultPort : (int)Port.Value;
         SluiceServices.SetRemoteAgent(Share.IsOn, port, false);
         ShowThisPc();
     }
 
     private void OnNewTokenClick(object sender, RoutedEventArgs e)
     {
-        var port = double.IsNaN(Port.Value) ? 47110 : (int)Port.Value;
+        var port = double.IsNaN(Port.Value) ? RemoteAgent.DefaultPort : (int)Port.Value;
         // Keeps the current sharing state and passes true rather than false as the third argument.
         SluiceServices.SetRemoteAgent(SluiceServices.Settings.RemoteAgentEnabled, port, true);
         ShowThisPc();
@@ -101,12 +102,12 @@ public sealed partial class RemotePage : Page
     {
         var name = new TextBox { Header = "Name", PlaceholderText = "Office PC" };
         var address = new TextBox { Header = "Address", PlaceholderText = "192.168.1.20 or office-pc" };
-        var port = new NumberBox { Header = "Port", Value = 47110, Minimum = 1, Maximum = 65535,
+        var port = new NumberBox { Header = "Port", Value = RemoteAgent.DefaultPort, Minimum = 1, Maximum = 65535,
             SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Hidden };
         var token = new PasswordBox { Header = "Access token (from that PC's Remote page)" };
 
         var panel = new StackPanel { Spacing = 12, MinWidth = 380 };
-        foreach (var e2 in (FrameworkElement[])[name, address, port, token]) panel.Children.Add(e2);
+        foreach (var element in (FrameworkElement[])[name, address, port, token]) panel.Children.Add(element);
 
         var dialog = new ContentDialog
         {
@@ -127,7 +128,7 @@ public sealed partial class RemotePage : Page
         {
             Name = string.IsNullOrWhiteSpace(name.Text) ? address.Text.Trim() : name.Text.Trim(),
             Address = address.Text.Trim(),
-            Port = double.IsNaN(port.Value) ? 47110 : (int)port.Value,
+            Port = double.IsNaN(port.Value) ? RemoteAgent.DefaultPort : (int)port.Value,
             TokenProtected = SluiceSettings.Protect(token.Password),
         });
         // Saves first, then rebuilds the cards from settings so the new PC appears, then refreshes

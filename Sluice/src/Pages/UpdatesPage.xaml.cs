@@ -54,7 +54,7 @@ public sealed partial class UpdatesPage : Page
         // events during an install.
         if (_installing) return;
         var release = SluiceUpdates.Found;
-        var (time, succeeded) = Updates.LastCheck("sluice");
+        var (time, succeeded) = Updates.LastCheck(SluiceUpdates.Slug);
         var last = time is { } t ? "Last checked " + t.ToLocalTime().ToString("d MMM yyyy, HH:mm", CultureInfo.CurrentCulture)
                                  : "Not checked yet";
         var licensed = SluiceServices.License?.HasAccess ?? false;

@@ -39,7 +39,7 @@ public sealed class AppRowViewModel : FlyoutItem
     /// A double because Step hands it to the slider as one; the constructor replaces this 10 with
     /// the clamped starting step.
     /// </summary>
-    private double _step = 10;
+    private double _step = LimitSteps.Unlimited;
 
     public AppRowViewModel(AppIdentity app, int step)
     {

@@ -374,16 +374,16 @@ public sealed class MainViewModel : Observable
             // Every placed row, whether moved, kept or new, takes the entry's current data: group
             // rows adopt the settings object again and re-sum their rates, and app rows take their
             // indent, rates and rule note.
-            if (row is GroupRowViewModel member)
+            if (row is GroupRowViewModel groupRow)
             {
-                member.SetGroup(entry.Group!);
-                member.Update(allRates);
+                groupRow.SetGroup(entry.Group!);
+                groupRow.Update(allRates);
             }
-            else if (row is AppRowViewModel app)
+            else if (row is AppRowViewModel appRow)
             {
-                app.UnderGroup = entry.InGroup;
-                app.Update(entry.App!, busiest, Ui.Ladder);
-                app.SetRule(ruleLimits.GetValueOrDefault(app.Key));
+                appRow.UnderGroup = entry.InGroup;
+                appRow.Update(entry.App!, busiest, Ui.Ladder);
+                appRow.SetRule(ruleLimits.GetValueOrDefault(appRow.Key));
             }
         }
 
@@ -478,11 +478,11 @@ public sealed class MainViewModel : Observable
             // Limits are cleared before the sliders move; a row already at step 10 fires no
             // StepChanged at all, because Set sees no change.
             _settings.Limits.Clear();
-            _settings.AllAppsStep = 10;
+            _settings.AllAppsStep = LimitSteps.Unlimited;
 
             foreach (var row in AppRows)
             {
-                row.Step = 10;
+                row.Step = LimitSteps.Unlimited;
             }
         }
         finally
@@ -531,7 +531,7 @@ public sealed class MainViewModel : Observable
                 // A row with no saved limit goes to step 10, the same default that a new row
                 // without one gets.
                 row.Step = _settings.Limits.FirstOrDefault(l => l.Key == row.Key)?.Step
-                           ?? 10;
+                           ?? LimitSteps.Unlimited;
 
                 // Priority and incognito can have been imported too.
                 row.RefreshFirewall();
@@ -550,7 +550,7 @@ public sealed class MainViewModel : Observable
         // A saved cap for the key sets the row's starting step; without one, the row starts at
         // step 10.
         var existing = _settings.Limits.FirstOrDefault(l => l.Key == app.Key);
-        var row = new AppRowViewModel(app, existing?.Step ?? 10)
+        var row = new AppRowViewModel(app, existing?.Step ?? LimitSteps.Unlimited)
         {
             Compact = _settings.CompactRows,
         };
